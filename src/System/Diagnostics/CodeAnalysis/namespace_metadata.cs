@@ -99,6 +99,12 @@ namespace System.Runtime.InteropServices
             get; set;
         }
     }
+	internal enum StringMarshallingMode
+	{
+		Custom,
+		Utf8,
+		Utf16
+	}
 }
 
 namespace System.Runtime.CompilerServices
