@@ -8,7 +8,7 @@ namespace BlazerUpdater
 	/// </summary>
 	public static class Log
 	{
-		public static readonly string FilePath = Path.Combine(Path.GetTempPath(), "BlazerUpdater.log");
+		private static readonly string FilePath = Path.Combine(Path.GetTempPath(), "BlazerUpdater.log");
 		private static readonly object fileLock = new();
 
 		/// <summary>
