@@ -55,14 +55,16 @@ namespace BlazerUpdater.Tests
 		}
 
 		[Fact]
-		public void Empty_policy_gives_a_new_temp_directory()
+		public void Empty_policy_gives_one_new_temp_directory_for_the_run()
 		{
 			SetValue(PolicyKey, "UserDataDir", "");
 
 			Assert.True(UserData.GetUserDataDirectory(out string userDataDir));
 			Assert.True(Directory.Exists(userDataDir));
 			Assert.StartsWith(Path.Combine(Path.GetTempPath(), "Blazer_"), userDataDir);
+			Assert.True(UserData.GetUserDataDirectory(out string again));
 			Directory.Delete(userDataDir);
+			Assert.Equal(userDataDir, again);
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -11,7 +12,8 @@ using Xunit;
 namespace BlazerUpdater.Tests
 {
 	/// <summary>
-	/// Removes the registry keys that the tests set, before and after each test.
+	/// Removes the registry keys that the tests set, and the user data directory that
+	/// UserData keeps from them, before and after each test.
 	/// </summary>
 	public abstract class RegistryTest : IDisposable
 	{
@@ -31,6 +33,7 @@ namespace BlazerUpdater.Tests
 		{
 			Registry.CurrentUser.DeleteSubKeyTree(@"Software\Blazer", false);
 			Registry.CurrentUser.DeleteSubKeyTree(PolicyKey, false);
+			typeof(UserData).GetField("_blazer_user_data_dir_path", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "");
 		}
 	}
 

@@ -143,7 +143,7 @@ namespace BlazerUpdater
 
 				Log.ToFile("Running installer");
 				// CreateNoWindow only takes effect when UseShellExecute is false.
-				Process process = new()
+				using Process process = new()
 				{
 					StartInfo =
 					{

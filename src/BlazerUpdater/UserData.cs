@@ -8,13 +8,13 @@ namespace BlazerUpdater
     /// </summary>
     public static class UserData
     {
+        private static string _blazer_user_data_dir_path = "";
+
         /// <summary>
         /// Gets the user data directory as a full file system path
         /// </summary>
         public static bool GetUserDataDirectory(out string userDataDir)
         {
-            string _blazer_user_data_dir_path = "";
-
             if (string.IsNullOrEmpty(_blazer_user_data_dir_path))
             {
                 _blazer_user_data_dir_path = string.Empty;
