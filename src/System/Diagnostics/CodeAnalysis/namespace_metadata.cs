@@ -5,42 +5,42 @@ namespace System.Diagnostics.CodeAnalysis
 	/// constructor arguments and have no behavior of their own.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter, Inherited = false)]
-	sealed class NullableMemberAttribute : Attribute
+	sealed class AllowNullAttribute : Attribute
 	{
-		public NullableMemberAttribute() { }
+		public AllowNullAttribute() { }
 	}
 
 	[AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-	sealed class ReturnValueTrueAttribute : Attribute
+	sealed class NotNullWhenAttribute : Attribute
 	{
 		/// <summary>
 		/// Holds the bool passed at the use site.
 		/// </summary>
-		public ReturnValueTrueAttribute(bool returnValue) => ReturnValue = returnValue;
+		public NotNullWhenAttribute(bool returnValue) => ReturnValue = returnValue;
 		public bool ReturnValue { get; }
 	}
 
 	[AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-	sealed class ReturnValueFalseAttribute : Attribute
+	sealed class MaybeNullWhenAttribute : Attribute
 	{
-		public ReturnValueFalseAttribute(bool returnValue) => ReturnValue = returnValue;
+		public MaybeNullWhenAttribute(bool returnValue) => ReturnValue = returnValue;
 		public bool ReturnValue { get; }
 	}
 
 	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue, AllowMultiple = true, Inherited = false)]
-	sealed class ParameterNameAttribute : Attribute
+	sealed class NotNullIfNotNullAttribute : Attribute
 	{
 		/// <summary>
 		/// AllowMultiple lets several names be attached to one target.
 		/// </summary>
-		public ParameterNameAttribute(string parameterName) => ParameterName = parameterName;
+		public NotNullIfNotNullAttribute(string parameterName) => ParameterName = parameterName;
 
 		public string ParameterName { get; }
 	}
 	[AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-	internal sealed class ParameterValueAttribute : Attribute
+	internal sealed class DoesNotReturnIfAttribute : Attribute
 	{
-		public ParameterValueAttribute(bool parameterValue) => ParameterValue = parameterValue;
+		public DoesNotReturnIfAttribute(bool parameterValue) => ParameterValue = parameterValue;
 		public bool ParameterValue { get; }
 	}
 }
@@ -48,16 +48,16 @@ namespace System.Diagnostics.CodeAnalysis
 namespace System.Diagnostics.CodeAnalysis
 {
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = false, AllowMultiple = true)]
-    internal sealed class MemberNamesAttribute : Attribute
+    internal sealed class MemberNotNullAttribute : Attribute
     {
-        public MemberNamesAttribute(string member)
+        public MemberNotNullAttribute(string member)
         {
             // A single string binds to this overload instead of the params one. Both leave Members
             // as an array.
             Members = [member];
         }
 
-        public MemberNamesAttribute(params string[] members)
+        public MemberNotNullAttribute(params string[] members)
         {
             Members = members;
         }
