@@ -87,7 +87,7 @@ namespace System.Runtime.InteropServices
             get; set;
         }
 
-		public StringMarshallingMode StringMarshalling
+		public StringMarshalling StringMarshalling
         {
             get; set;
         }
@@ -99,7 +99,7 @@ namespace System.Runtime.InteropServices
             get; set;
         }
     }
-	internal enum StringMarshallingMode
+	internal enum StringMarshalling
 	{
 		Custom,
 		Utf8,
