@@ -70,21 +70,21 @@ namespace BlazerUpdater
                 return true;
             }
 
-            bool hasValidUserDataDirFromRegistry = !string.IsNullOrEmpty(userDataDir) &&
+            bool hasValidUserDataDir = !string.IsNullOrEmpty(userDataDir) &&
                   RecursiveDirectoryCreate(userDataDir);
 
             // These fallbacks run only when no policy value exists.
-            if (!hasValidUserDataDirFromRegistry)
+            if (!hasValidUserDataDir)
             {
-                hasValidUserDataDirFromRegistry = GetFromRegistryKey(out userDataDir);
+                hasValidUserDataDir = GetFromRegistryKey(out userDataDir);
             }
 
-            if (!hasValidUserDataDirFromRegistry)
+            if (!hasValidUserDataDir)
             {
-                hasValidUserDataDirFromRegistry = GetDefaultUserDataDirectory(out userDataDir);
+                hasValidUserDataDir = GetDefaultUserDataDirectory(out userDataDir);
             }
 
-            if (!hasValidUserDataDirFromRegistry)
+            if (!hasValidUserDataDir)
             {
                 return false;
             }
